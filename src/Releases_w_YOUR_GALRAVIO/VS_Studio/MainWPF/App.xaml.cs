@@ -1,0 +1,71 @@
+using System;
+using System.Configuration;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+
+namespace MainWPF
+{
+    using Main.Extensions;
+
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+
+            HandleCommandLine(e.Args);
+
+            ApplyCulture();
+
+            new Bootstrapper().Start(e.Args);
+        }
+
+        private void HandleCommandLine(String[] args)
+        {
+            String firstArgument = args.FirstOrDefault();
+            String command = firstArgument != null ? firstArgument.ToUpper() : string.Empty;
+
+            if (command.Equals("REGISTER"))
+            {
+                NoahDatabaseExtension.Register();
+
+                Shutdown();
+
+                return;
+            }
+
+            if (command.Equals("DEREGISTER"))
+            {
+                NoahDatabaseExtension.Deregister();
+                Shutdown();
+            }
+        }
+
+        private void ApplyCulture()
+        {
+            CultureInfo culture;
+            KeyValueConfigurationElement setting = ConfigurationManager
+                .OpenExeConfiguration(ConfigurationUserLevel.None)
+                .AppSettings
+                .Settings[CryptoProvider.StringTable.wWldfyEvln(658)];
+            String cultureName = setting != null ? setting.Value : null;
+
+            if (!String.IsNullOrEmpty(cultureName))
+            {
+                culture = new CultureInfo(cultureName);
+            }
+            else
+            {
+                culture = new CultureInfo(CryptoProvider.StringTable.wWldfyEvln(754));
+            }
+
+            Thread.CurrentThread.CurrentCulture = culture;
+            Thread.CurrentThread.CurrentUICulture = culture;
+        }
+    }
+}
