@@ -184,6 +184,8 @@ namespace MainWPF
 
         public void Start(string[] args)
         {
+            RegisterDependencyInjections();
+            BindCommandPipeline();
             ResolveManagers();
             Setup(args);
             MainWindow = _domainController.CurrentDomain.ServiceProvider.GetService<MainWindow>();

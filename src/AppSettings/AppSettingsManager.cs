@@ -1,0 +1,6 @@
+namespace AppSettings
+{
+    public class AppSettingsManager
+    {
+    }
+}

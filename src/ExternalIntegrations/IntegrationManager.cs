@@ -1,0 +1,6 @@
+namespace ExternalIntegrations
+{
+    public class IntegrationManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace FileHandler
+{
+    public class FileManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace GDT
+{
+    public class GdtManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Hardware
+{
+    public class HardwareManager
+    {
+    }
+}

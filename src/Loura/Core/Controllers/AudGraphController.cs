@@ -1,0 +1,6 @@
+namespace Loura.Core.Controllers
+{
+    public class AudGraphController
+    {
+    }
+}

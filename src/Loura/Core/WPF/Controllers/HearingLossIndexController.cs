@@ -1,0 +1,6 @@
+namespace Loura.Core.WPF.Controllers
+{
+    public class HearingLossIndexController
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Measurement
+{
+    public class MeasurementManager
+    {
+    }
+}

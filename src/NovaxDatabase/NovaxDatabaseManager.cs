@@ -1,0 +1,6 @@
+namespace NovaxDatabase
+{
+    public class NovaxDatabaseManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace PDF
+{
+    public class PDFManager
+    {
+    }
+}

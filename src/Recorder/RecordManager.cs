@@ -1,0 +1,6 @@
+namespace Recorder
+{
+    public class RecordManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SharedGUI
+{
+    public class SharedGuiManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Text
+{
+    public class TextManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Webservice
+{
+    public class WebserviceManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace iCrypt
+{
+    public class CryptManager
+    {
+    }
+}
