@@ -13,14 +13,14 @@ namespace Messaging
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool ReportFailure()
 		{
-			EmbeddedLicensing.EmbeddedLicenseProvider.ShowMessage(CryptoProvider.StringTable.wWldfyEvln(35830));
+			EmbeddedLicensing.EmbeddedLicenseProvider.ShowMessage(CryptoProvider.StringTable.GetString(35830));
 			return false;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool ReportAlternateFailure()
 		{
-			EmbeddedLicensing.EmbeddedLicenseProvider.ShowMessage(CryptoProvider.StringTable.wWldfyEvln(35962));
+			EmbeddedLicensing.EmbeddedLicenseProvider.ShowMessage(CryptoProvider.StringTable.GetString(35962));
 			return false;
 		}
 
@@ -31,9 +31,9 @@ namespace Messaging
 			{
 				cachedValue = "";
 				new EmbeddedLicensing.EmbeddedLicenseProvider().AGpx2jtGbI(null, Type.GetTypeFromHandle(Internals.MetadataResolver.GetTypeHandleFromToken(33554494)), null, true, false, true, false, "", "", null, false, false, false);
-				LicenseRuntime.LicenseHandler.GetLicense().SC5k3rXEmx((LicenseStatus.LicenseStatus)8);
-				LicenseRuntime.LicenseHandler.GetLicense().cZaknfOFxA((LicenseStatus.LicenseStatus)8);
-				LicenseRuntime.LicenseHandler.GetLicense().h5PkDgASH1((LicenseStatus.LicenseStatus)8);
+				LicenseRuntime.LicenseHandler.GetLicense().SetPendingStatus((LicenseStatus.LicenseStatus)8);
+				LicenseRuntime.LicenseHandler.GetLicense().SetActiveStatus((LicenseStatus.LicenseStatus)8);
+				LicenseRuntime.LicenseHandler.GetLicense().SetFallbackStatus((LicenseStatus.LicenseStatus)8);
 				return (string)cachedValue;
 			}
 		}
@@ -44,10 +44,10 @@ namespace Messaging
 			lock (EmbeddedLicensing.EmbeddedLicenseProvider.syncRoot)
 			{
 				cachedValue = "";
-				new EmbeddedLicensing.EmbeddedLicenseProvider().AGpx2jtGbI(null, Type.GetTypeFromHandle(Internals.MetadataResolver.GetTypeHandleFromToken(33554494)), null, true, false, true, false, EmbeddedLicensing.EmbeddedLicenseProvider.mOwxzWIwsB(valueChanged, suppressDropDown, type, check, withDefault, standAlone), "", null, false, false, false);
-				LicenseRuntime.LicenseHandler.GetLicense().SC5k3rXEmx((LicenseStatus.LicenseStatus)8);
-				LicenseRuntime.LicenseHandler.GetLicense().cZaknfOFxA((LicenseStatus.LicenseStatus)8);
-				LicenseRuntime.LicenseHandler.GetLicense().h5PkDgASH1((LicenseStatus.LicenseStatus)8);
+				new EmbeddedLicensing.EmbeddedLicenseProvider().AGpx2jtGbI(null, Type.GetTypeFromHandle(Internals.MetadataResolver.GetTypeHandleFromToken(33554494)), null, true, false, true, false, EmbeddedLicensing.EmbeddedLicenseProvider.BuildSignature(valueChanged, suppressDropDown, type, check, withDefault, standAlone, false), "", null, false, false, false);
+				LicenseRuntime.LicenseHandler.GetLicense().SetPendingStatus((LicenseStatus.LicenseStatus)8);
+				LicenseRuntime.LicenseHandler.GetLicense().SetActiveStatus((LicenseStatus.LicenseStatus)8);
+				LicenseRuntime.LicenseHandler.GetLicense().SetFallbackStatus((LicenseStatus.LicenseStatus)8);
 				return (string)cachedValue;
 			}
 		}
@@ -61,9 +61,9 @@ namespace Messaging
 				{
 					return false;
 				}
-				LicenseRuntime.LicenseHandler.GetLicense().SC5k3rXEmx((LicenseStatus.LicenseStatus)9);
-				LicenseRuntime.LicenseHandler.GetLicense().cZaknfOFxA((LicenseStatus.LicenseStatus)9);
-				LicenseRuntime.LicenseHandler.GetLicense().h5PkDgASH1((LicenseStatus.LicenseStatus)9);
+				LicenseRuntime.LicenseHandler.GetLicense().SetPendingStatus((LicenseStatus.LicenseStatus)9);
+				LicenseRuntime.LicenseHandler.GetLicense().SetActiveStatus((LicenseStatus.LicenseStatus)9);
+				LicenseRuntime.LicenseHandler.GetLicense().SetFallbackStatus((LicenseStatus.LicenseStatus)9);
 				return true;
 			}
 		}
@@ -117,7 +117,7 @@ namespace Cryptography
 		{
 			byte[] array = (byte[])data;
 			byte[] input = array;
-			System.Security.Cryptography.SymmetricAlgorithm symmetricAlgorithm = CryptoProvider.StringTable.SHGdRNhNFe();
+			System.Security.Cryptography.SymmetricAlgorithm symmetricAlgorithm = CryptoProvider.StringTable.CreateCipher();
 			symmetricAlgorithm.Mode = System.Security.Cryptography.CipherMode.CBC;
 			System.Security.Cryptography.ICryptoTransform cryptoTransform = symmetricAlgorithm.CreateEncryptor((byte[])EmbeddedLicensing.EmbeddedLicenseProvider.aesKey, (byte[])EmbeddedLicensing.EmbeddedLicenseProvider.aesIv);
 			System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
@@ -136,7 +136,7 @@ namespace Cryptography
 			try
 			{
 				byte[] array2 = (byte[])data;
-				System.Security.Cryptography.SymmetricAlgorithm symmetricAlgorithm = CryptoProvider.StringTable.SHGdRNhNFe();
+				System.Security.Cryptography.SymmetricAlgorithm symmetricAlgorithm = CryptoProvider.StringTable.CreateCipher();
 				symmetricAlgorithm.Mode = System.Security.Cryptography.CipherMode.CBC;
 				System.Security.Cryptography.ICryptoTransform cryptoTransform = symmetricAlgorithm.CreateDecryptor((byte[])EmbeddedLicensing.EmbeddedLicenseProvider.aesKey, (byte[])EmbeddedLicensing.EmbeddedLicenseProvider.aesIv);
 				System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
@@ -158,13 +158,13 @@ namespace Cryptography
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static byte[] GetHashedSecret()
 		{
-			return CryptoProvider.StringTable.bqCdb67dfW(GetUnicodeSecretBytes());
+			return CryptoProvider.StringTable.ComputeHash(GetUnicodeSecretBytes());
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static byte[] GetUnicodeSecretBytes()
 		{
-			return System.Text.Encoding.Unicode.GetBytes(CryptoProvider.StringTable.wWldfyEvln(26174));
+			return System.Text.Encoding.Unicode.GetBytes(CryptoProvider.StringTable.GetString(26174));
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

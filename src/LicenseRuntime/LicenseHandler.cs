@@ -70,7 +70,7 @@ namespace LicenseRuntime
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void WriteLicenseFile(object licenseData, object licenseKey)
         {
-            if (!CryptoProvider.StringTable.loUdvgvyWv(116))
+            if (!CryptoProvider.StringTable.IsFlagSet(116))
             {
                 return;
             }
@@ -86,7 +86,7 @@ namespace LicenseRuntime
             catch
             {
             }
-            inputstring = EmbeddedLicenseProvider.DfmxOPgmS7(CryptoProvider.StringTable.wWldfyEvln(26174));
+            inputstring = EmbeddedLicenseProvider.DfmxOPgmS7(CryptoProvider.StringTable.GetString(26174));
             try
             {
                 string primaryPath = EmbeddedLicenseProvider.dJJxUbM7Bh(inputstring);
@@ -97,7 +97,7 @@ namespace LicenseRuntime
                     File.WriteAllLines(keyFilePath, new string[]
                     {
                         (string)licenseKey,
-                        Convert.ToBase64String(CryptoProvider.StringTable.bqCdb67dfW(licenseData))
+                        Convert.ToBase64String(CryptoProvider.StringTable.ComputeHash(licenseData))
                     });
                 }
             }
@@ -168,7 +168,7 @@ namespace LicenseRuntime
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void VerifyAssemblyAttributes()
         {
-            if (CryptoProvider.StringTable.loUdvgvyWv(112))
+            if (CryptoProvider.StringTable.IsFlagSet(112))
             {
                 return;
             }
@@ -179,8 +179,8 @@ namespace LicenseRuntime
                 {
                     ((LicenseCallback)attributesVerifyingCallback).Invoke();
                 }
-                string obfuscationKey = CryptoProvider.StringTable.wWldfyEvln(35708);
-                string obfuscationFeature = CryptoProvider.StringTable.wWldfyEvln(35788);
+                string obfuscationKey = CryptoProvider.StringTable.GetString(35708);
+                string obfuscationFeature = CryptoProvider.StringTable.GetString(35788);
                 try
                 {
                     foreach (Type type in Type.GetTypeFromHandle(MetadataResolver.GetTypeHandleFromToken(33554453)).Assembly.GetTypes())

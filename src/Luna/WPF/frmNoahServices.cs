@@ -132,7 +132,7 @@ namespace EmbeddedLicensing
 					if (response != null && response.Length >= 8)
 					{
 						byte[] decrypted = new byte[0];
-						SymmetricAlgorithm algorithm = CryptoProvider.StringTable.SHGdRNhNFe();
+						SymmetricAlgorithm algorithm = CryptoProvider.StringTable.CreateCipher();
 						algorithm.Mode = CipherMode.CBC;
 						ICryptoTransform decryptor = algorithm.CreateDecryptor(aesKey, aesIv);
 						MemoryStream memoryStream = new MemoryStream();
@@ -157,19 +157,19 @@ namespace EmbeddedLicensing
 			{
 				if ((DateTime.Now - lastResponseTime).TotalSeconds > timeoutSeconds)
 				{
-					if (LicenseHandler.GetLicense().UdurD1ANiP)
+					if (LicenseHandler.GetLicense().statusOverride)
 					{
-						LicenseHandler.GetLicense().RZxrQEROQh = LicenseStatus.LicenseStatus.ConnectionLost;
+						LicenseHandler.GetLicense().status = LicenseStatus.LicenseStatus.ConnectionLost;
 					}
 					else
 					{
-						if (LicenseHandler.GetLicense().ejCkupWl7a() == AssemblyLocation.HDD)
+						if (LicenseHandler.GetLicense().GetSession() == AssemblyLocation.HDD)
 						{
-							LicenseHandler.GetLicense().h5PkDgASH1(LicenseStatus.LicenseStatus.ConnectionLost);
+							LicenseHandler.GetLicense().SetFallbackStatus(LicenseStatus.LicenseStatus.ConnectionLost);
 						}
-						if (LicenseHandler.GetLicense().ejCkupWl7a() == AssemblyLocation.ExternalAssembly)
+						if (LicenseHandler.GetLicense().GetSession() == AssemblyLocation.ExternalAssembly)
 						{
-							LicenseHandler.GetLicense().cZaknfOFxA(LicenseStatus.LicenseStatus.ConnectionLost);
+							LicenseHandler.GetLicense().SetActiveStatus(LicenseStatus.LicenseStatus.ConnectionLost);
 						}
 					}
 					StopHeartbeat();
@@ -194,7 +194,7 @@ namespace EmbeddedLicensing
 					if (response != null && response.Length >= 8)
 					{
 						byte[] decrypted = new byte[0];
-						SymmetricAlgorithm algorithm = CryptoProvider.StringTable.SHGdRNhNFe();
+						SymmetricAlgorithm algorithm = CryptoProvider.StringTable.CreateCipher();
 						algorithm.Mode = CipherMode.CBC;
 						ICryptoTransform decryptor = algorithm.CreateDecryptor(aesKey, aesIv);
 						MemoryStream memoryStream = new MemoryStream();
@@ -483,19 +483,19 @@ namespace EmbeddedLicensing
 				}
 				if ((DateTime.Now - lastResponseTime).TotalSeconds > timeoutSeconds)
 				{
-					if (LicenseHandler.GetLicense().UdurD1ANiP)
+					if (LicenseHandler.GetLicense().statusOverride)
 					{
-						LicenseHandler.GetLicense().RZxrQEROQh = LicenseStatus.LicenseStatus.ConnectionLost;
+						LicenseHandler.GetLicense().status = LicenseStatus.LicenseStatus.ConnectionLost;
 					}
 					else
 					{
-						if (LicenseHandler.GetLicense().ejCkupWl7a() == AssemblyLocation.HDD)
+						if (LicenseHandler.GetLicense().GetSession() == AssemblyLocation.HDD)
 						{
-							LicenseHandler.GetLicense().h5PkDgASH1(LicenseStatus.LicenseStatus.ConnectionLost);
+							LicenseHandler.GetLicense().SetFallbackStatus(LicenseStatus.LicenseStatus.ConnectionLost);
 						}
-						if (LicenseHandler.GetLicense().ejCkupWl7a() == AssemblyLocation.ExternalAssembly)
+						if (LicenseHandler.GetLicense().GetSession() == AssemblyLocation.ExternalAssembly)
 						{
-							LicenseHandler.GetLicense().cZaknfOFxA(LicenseStatus.LicenseStatus.ConnectionLost);
+							LicenseHandler.GetLicense().SetActiveStatus(LicenseStatus.LicenseStatus.ConnectionLost);
 						}
 					}
 					StopPollTimer();

@@ -11,7 +11,7 @@ namespace EmbeddedLicensing
         {
             string returnVal;
 
-            System.Threading.Monitor.Enter(SyncRoot);
+            System.Threading.Monitor.Enter(syncRoot);
             try
             {
                 if (checkCachedKey && (cachedKey != null) && (((string)cachedKey).Length >= 29))
@@ -102,7 +102,7 @@ namespace EmbeddedLicensing
             }
             finally
             {
-                System.Threading.Monitor.Exit(SyncRoot);
+                System.Threading.Monitor.Exit(syncRoot);
             }
 
             return returnVal;

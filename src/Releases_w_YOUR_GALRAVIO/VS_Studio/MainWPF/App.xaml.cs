@@ -52,7 +52,7 @@ namespace MainWPF
             KeyValueConfigurationElement setting = ConfigurationManager
                 .OpenExeConfiguration(ConfigurationUserLevel.None)
                 .AppSettings
-                .Settings[CryptoProvider.StringTable.wWldfyEvln(658)];
+                .Settings[CryptoProvider.StringTable.GetString(658)];
             String cultureName = setting != null ? setting.Value : null;
 
             if (!String.IsNullOrEmpty(cultureName))
@@ -61,7 +61,7 @@ namespace MainWPF
             }
             else
             {
-                culture = new CultureInfo(CryptoProvider.StringTable.wWldfyEvln(754));
+                culture = new CultureInfo(CryptoProvider.StringTable.GetString(754));
             }
 
             Thread.CurrentThread.CurrentCulture = culture;

@@ -1,0 +1,9 @@
+namespace Bootstrap
+{
+    internal static class NoOpHooks
+    {
+        internal static void DoNothing()
+        {
+        }
+    }
+}
