@@ -37,9 +37,18 @@ namespace EmbeddedLicensing
 
         internal static int uLmIloAJm5 = 10000;
 
+        // Where no desktop can show the message (no display), it goes to standard error, and the
+        // caller goes on to end the program all the same.
         internal static void ShowMessage(string message)
         {
-            System.Windows.Forms.MessageBox.Show(message, CryptoProvider.StringTable.GetString(27592));
+            try
+            {
+                System.Windows.Forms.MessageBox.Show(message, CryptoProvider.StringTable.GetString(27592));
+            }
+            catch (Exception)
+            {
+                Console.Error.WriteLine(message);
+            }
         }
 
         internal static bool l9txiDrJDo(byte[] first, byte[] second, int firstOffset, int secondOffset, int count)

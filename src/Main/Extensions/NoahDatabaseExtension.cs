@@ -1,4 +1,3 @@
-using System.Reflection;
 using Noah;
 
 namespace Main.Extensions
@@ -14,7 +13,7 @@ namespace Main.Extensions
         {
             if (!ModuleRegistration.IsRegistered(ModuleName))
             {
-                ModuleRegistration.Register(ModuleName, Assembly.GetEntryAssembly().Location);
+                ModuleRegistration.Register(ModuleName, typeof(NoahDatabaseExtension).Assembly.Location);
             }
         }
 
