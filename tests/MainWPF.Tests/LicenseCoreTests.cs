@@ -15,7 +15,6 @@ namespace MainWPF.Tests
     public class LicenseCoreTests : IDisposable
     {
         private static readonly string LicenseFile = EmbeddedLicenseProvider.dJJxUbM7Bh("PD-Luna.license");
-        private static readonly string FallbackFile = EmbeddedLicenseProvider.hRNxJ6yXs9("PD-Luna.license");
         private static readonly string KeyFile = EmbeddedLicenseProvider.KEpx8PGj1V("PD-Luna.license");
 
         private readonly LicenseManager2 license = LicenseHandler.GetLicense();
@@ -31,7 +30,6 @@ namespace MainWPF.Tests
         public void Dispose()
         {
             File.Delete(LicenseFile);
-            File.Delete(FallbackFile);
             File.Delete(KeyFile);
         }
 
