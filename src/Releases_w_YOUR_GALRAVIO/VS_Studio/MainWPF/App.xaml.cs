@@ -18,14 +18,17 @@ namespace MainWPF
         {
             base.OnStartup(e);
 
-            HandleCommandLine(e.Args);
+            if (HandleCommandLine(e.Args))
+            {
+                return;
+            }
 
             ApplyCulture();
 
             new Bootstrapper().Start(e.Args);
         }
 
-        private void HandleCommandLine(String[] args)
+        private bool HandleCommandLine(String[] args)
         {
             String firstArgument = args.FirstOrDefault();
             String command = firstArgument != null ? firstArgument.ToUpper() : string.Empty;
@@ -36,14 +39,17 @@ namespace MainWPF
 
                 Shutdown();
 
-                return;
+                return true;
             }
 
             if (command.Equals("DEREGISTER"))
             {
                 NoahDatabaseExtension.Deregister();
                 Shutdown();
+                return true;
             }
+
+            return false;
         }
 
         private void ApplyCulture()
