@@ -296,6 +296,9 @@ namespace MainWPF
         public void InitializeExternalReferences(object lm)
         {
             this.lm = lm;
+            Version version = typeof(Bootstrapper).Assembly.GetName().Version;
+            FwVersion = version.ToString(3);
+            BuildVersion = version.ToString();
             CC.ExecuteCommand(CommandIds.HybrisOn);
             CD.AttachDataSynchronously(DataIds.SoftwareVersion, o => FwVersion);
             CD.AttachDataSynchronously(DataIds.BuildVersion, o => BuildVersion);
