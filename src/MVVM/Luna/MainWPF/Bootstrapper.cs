@@ -187,13 +187,17 @@ namespace MainWPF
             RegisterDependencyInjections();
             BindCommandPipeline();
             ResolveManagers();
-            Setup(args);
+            if (!Setup(args))
+            {
+                return;
+            }
+
             MainWindow = _domainController.CurrentDomain.ServiceProvider.GetService<MainWindow>();
             MainWindow.DataContext = _domainController.CurrentDomain.ServiceProvider.GetService<MainWindowViewModel>();
             MainWindow.Show();
         }
 
-        public void Setup(string[] args)
+        public bool Setup(string[] args)
         {
             BlockInput(false);
 
@@ -201,7 +205,7 @@ namespace MainWPF
             {
                 MessageBox.Show("The program is already running.");
                 Application.Current.Shutdown();
-                return;
+                return false;
             }
 
             CS_isGdtTest = false;
@@ -226,6 +230,7 @@ namespace MainWPF
             Application.Current.Exit += Off;
 
             InitializeExternalReferences(lm);
+            return true;
         }
 
         private void HandleException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
